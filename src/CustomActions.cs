@@ -16,16 +16,13 @@ namespace RequestSender
         [CustomAction]
         public static ActionResult WaitToFinish(Session session)
         {
-            // Polls every 500 ms and leaves only when exactly one rundll32 process is left; any
-            // other count, zero included, keeps the action waiting.
+            // Polls every 500 ms and leaves when at most one rundll32 process is left.
             while (true)  // Infinite loop to continuously check for the process
             {
                 Process[] processes = Process.GetProcessesByName("rundll32");
 
-                // This logs the process list on every pass, including the final pass that exits.
-                session.Log("Still running: " + string.Join(", ", processes.Select(p => p.Id)));
                 // If there is one process (the current one)
-                if (processes.Length == 1)
+                if (processes.Length <= 1)
                 {
                     break;  // Exit the loop when only one process is left
                 }    
@@ -45,14 +42,13 @@ namespace RequestSender
         {
             MessageBox.Show("This is a dialog box. The program will sleep for 10 seconds.", "Dialog Box");
 
-            // Sleep for 20 seconds
-            System.Threading.Thread.Sleep(20000);
+            // Sleep for 10 seconds
+            System.Threading.Thread.Sleep(10000);
 
             // Show another dialog box after the sleep
             MessageBox.Show("10 seconds have passed", "Dialog Box");
 
-            // The event name has no separator before "Long", so AppcastName "foo" gives "fooLong".
-            return SendRequest(session, session["AppcastName"] + "Long"); // Call SendRequest
+            return SendRequest(session, session["AppcastName"] + "_Long"); // Call SendRequest
         }
 
         [CustomAction]
