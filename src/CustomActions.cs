@@ -16,15 +16,17 @@ namespace RequestSender
         [CustomAction]
         public static ActionResult WaitToFinish(Session session)
         {
-            // Polls every 500 ms and leaves when at most one rundll32 process is left.
-            while (true)  // Infinite loop to continuously check for the process
+            // Polls every 500 ms and leaves when at most one rundll32 process is left, or after 60
+            // seconds, as an unrelated rundll32 on the machine may never end.
+            Stopwatch waited = Stopwatch.StartNew();
+            while (true)  // Loop to check for the process until one is left or time is up
             {
                 Process[] processes = Process.GetProcessesByName("rundll32");
 
                 // If there is one process (the current one)
-                if (processes.Length <= 1)
+                if (processes.Length <= 1 || waited.Elapsed.TotalSeconds >= 60)
                 {
-                    break;  // Exit the loop when only one process is left
+                    break;  // Exit the loop when only one process is left, or after 60 seconds
                 }    
                 // Log the processes that are still running
                 session.Log("Still running: " + string.Join(", ", processes.Select(p => p.Id)));

@@ -142,7 +142,7 @@ namespace RequestSender.Tests
         }
 
         [Fact]
-        public async Task WaitToFinishWaitsUntilAtMostOneRundll32IsLeft()
+        public async Task WaitToFinishWaitsUntilAtMostOneRundll32IsLeftOrAMinuteHasPassed()
         {
             Task<ActionResult> alone = Task.Run(() => CustomActions.WaitToFinish(NewSession()));
             Assert.Same(alone, await Task.WhenAny(alone, Task.Delay(1000)));
@@ -152,7 +152,7 @@ namespace RequestSender.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(rundll32));
             File.Copy("/bin/sleep", rundll32);
             Process.Start("chmod", $"+x {rundll32}").WaitForExit();
-            Process[] copies = { Process.Start(rundll32, "60"), Process.Start(rundll32, "60") };
+            List<Process> copies = new List<Process> { Process.Start(rundll32, "600"), Process.Start(rundll32, "600") };
             SpinWait.SpinUntil(() => Process.GetProcessesByName("rundll32").Length == 2, 5000);
             try
             {
@@ -161,6 +161,15 @@ namespace RequestSender.Tests
                 copies[0].Kill();
                 Assert.Same(action, await Task.WhenAny(action, Task.Delay(3000)));
                 Assert.Equal(ActionResult.Success, await action);
+
+                // An unrelated rundll32 that never ends holds the action up for 60 seconds only.
+                copies.Add(Process.Start(rundll32, "600"));
+                SpinWait.SpinUntil(() => Process.GetProcessesByName("rundll32").Length == 2, 5000);
+                Stopwatch watch = Stopwatch.StartNew();
+                Task<ActionResult> unended = Task.Run(() => CustomActions.WaitToFinish(NewSession()));
+                Assert.Same(unended, await Task.WhenAny(unended, Task.Delay(70000)));
+                Assert.InRange(watch.Elapsed.TotalSeconds, 59.5, 70);
+                Assert.Equal(ActionResult.Success, await unended);
             }
             finally
             {
