@@ -185,12 +185,15 @@ namespace RequestSender
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 session.Log("Set security protocol to TLS 1.2");
 
-                // Create the full URL
-                string fullUrl = (session["EVENT_URL"] ?? "https://example.com") + "/" + eventName;
+                // Create the full URL. A property that is not set reads as "", which takes the default.
+                string eventUrl = session["EVENT_URL"];
+                string fullUrl = (eventUrl == "" ? "https://example.com" : eventUrl) + "/" + eventName;
                 session.Log("Full URL: " + fullUrl);
                 // Construct the User-Agent string
-                string appcastName = session["AppcastName"] ?? "letscompress";
-                string productVersion = session["ProductVersion"] ?? "1.0.0";
+                string appcastName = session["AppcastName"];
+                appcastName = appcastName == "" ? "letscompress" : appcastName;
+                string productVersion = session["ProductVersion"];
+                productVersion = productVersion == "" ? "1.0.0" : productVersion;
                 // The device identifier is computed once and cached in a session property. Later
                 // actions in the same session reuse it instead of querying WMI again.
                 string DEVICE_ID = session["UNIQUEUE_PROP"];
