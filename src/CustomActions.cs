@@ -45,7 +45,7 @@ namespace RequestSender
             MessageBox.Show("This is a dialog box. The program will sleep for 10 seconds.", "Dialog Box");
 
             // Sleep for 10 seconds
-            System.Threading.Thread.Sleep(10000);
+            Thread.Sleep(10000);
 
             // Show another dialog box after the sleep
             MessageBox.Show("10 seconds have passed", "Dialog Box");
